@@ -196,7 +196,7 @@ namespace DynamicSvc
                 _DynamicServiceConfig.ApplicationToRun = startUpPath + _DynamicServiceConfig.ApplicationToRun;
             }
 
-            // Quoted so that a path with spaces is passed to Process as a single file name.
+            // Stored quoted; Service takes the quotes off before it hands the path to Process.
             _DynamicServiceConfig.ApplicationToRun = "\"" + _DynamicServiceConfig.ApplicationToRun + "\"";
             serviceHostInstaller.ServiceName = _DynamicServiceConfig.ServiceName;
             serviceHostInstaller.Description = _DynamicServiceConfig.Description;

@@ -60,7 +60,7 @@ namespace DynamicSvc
         private void StartProcess()
         {
             _ExeProcess = new Process();
-            _ExeProcess.StartInfo.FileName = ReadArguments();
+            _ExeProcess.StartInfo.FileName = ReadArguments().Trim('"');
             _ExeProcess.StartInfo.WindowStyle = ProcessWindowStyle.Maximized;
             // Only the property it sets matters. When the value is missing, the previous value is
             // left unchanged.
