@@ -56,9 +56,12 @@ namespace DynamicSvc.Tests
                 throw new InvalidOperationException(output);
         }
 
-        public void Start()
+        /// <summary>Installs and starts the service; true once the program has run.</summary>
+        public bool Start()
         {
+            Install();
             Service = Process.Start(Info("mono-service", "--no-daemon \"-l:" + lockFile + "\" \"" + Exe + "\" " + Name));
+            return WaitFor(() => Marks.Length > 0, 10);
         }
 
         public bool Locked { get { return File.Exists(lockFile); } }

@@ -15,9 +15,7 @@ namespace DynamicSvc.Tests
         {
             using (Host host = new Host(Restart))
             {
-                host.Install();
-                host.Start();
-                Assert.True(Host.WaitFor(() => host.Marks.Length == 1, 10), host.Log);
+                Assert.True(host.Start(), host.Log);
                 Assert.Contains("Starting Service: " + host.Name, host.Log);
             }
         }
@@ -28,10 +26,8 @@ namespace DynamicSvc.Tests
             using (Host restart = new Host(Restart, 1))
             using (Host noRestart = new Host(NoRestart, 1))
             {
-                restart.Install();
-                noRestart.Install();
-                restart.Start();
-                noRestart.Start();
+                Assert.True(restart.Start(), restart.Log);
+                Assert.True(noRestart.Start(), noRestart.Log);
 
                 Assert.True(Host.WaitFor(() => restart.Marks.Length == 2, 15), restart.Log);
                 Assert.Contains("Child-process terminated unexpectedly", restart.Log);
@@ -48,9 +44,7 @@ namespace DynamicSvc.Tests
         {
             using (Host host = new Host(Restart))
             {
-                host.Install();
-                host.Start();
-                Assert.True(Host.WaitFor(() => host.Marks.Length == 1, 10), host.Log);
+                Assert.True(host.Start(), host.Log);
 
                 host.Run("kill", "-TERM " + host.Service.Id);
                 Assert.True(host.Service.WaitForExit(20000));
