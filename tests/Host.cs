@@ -114,10 +114,12 @@ namespace DynamicSvc.Tests
         {
             using (Process process = Process.Start(Info(file, arguments)))
             {
-                var error = process.StandardError.ReadToEndAsync();
-                output = process.StandardOutput.ReadToEnd() + error.Result;
+                var standardOutput = process.StandardOutput.ReadToEndAsync();
+                var standardError = process.StandardError.ReadToEndAsync();
                 if (!process.WaitForExit(60000))
                     process.Kill();
+                process.WaitForExit();
+                output = standardOutput.Result + standardError.Result;
                 return process.ExitCode;
             }
         }
