@@ -148,7 +148,8 @@ namespace DynamicSvc
             // DTDs are refused and no external resolver is used, so the file cannot pull in other
             // content.
             XmlReaderSettings readerSettings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-            _DynamicServiceConfig = xmlSerializer.Deserialize(XmlReader.Create(openFileStream, readerSettings)) as DynamicServiceConfig;
+            using (openFileStream)
+                _DynamicServiceConfig = xmlSerializer.Deserialize(XmlReader.Create(openFileStream, readerSettings)) as DynamicServiceConfig;
 
             if (_DynamicServiceConfig == null)
             {

@@ -59,6 +59,8 @@ namespace DynamicSvc
 
         private void StartProcess()
         {
+            if (_ExeProcess != null)
+                _ExeProcess.Dispose();
             _ExeProcess = new Process();
             _ExeProcess.StartInfo.FileName = ReadArguments().Trim('"');
             _ExeProcess.StartInfo.WindowStyle = ProcessWindowStyle.Maximized;
@@ -104,9 +106,9 @@ namespace DynamicSvc
                                             + "\nExeName=" + this._ExeProcess.StartInfo.FileName,
                                             EventLogEntryType.Error);
                 // Waits 6 seconds before restarting, so a program that fails at once does not
-                // restart in a tight loop.
-                Thread.Sleep(6000);
-                StartProcess();
+                // restart in a tight loop. A stop requested during the wait cancels the restart.
+                if (!_EventWaitHandle.WaitOne(6000))
+                    StartProcess();
             }
             else
                 this.Stop();
@@ -184,6 +186,7 @@ namespace DynamicSvc
             RegistryKey service = services.OpenSubKey(this.ServiceName);
             RegistryKey parameters = service.OpenSubKey("Parameters");
             String arguments = (String)parameters.GetValue("Arguments");
+            parameters.Close(); service.Close(); services.Close(); currentControlSet.Close(); system.Close();
 
             return arguments;
         }
@@ -196,6 +199,7 @@ namespace DynamicSvc
             RegistryKey service = services.OpenSubKey(this.ServiceName);
             RegistryKey parameters = service.OpenSubKey("Parameters");
             Object argvalue = parameters.GetValue("RestartOnUnplannedShutdown");
+            parameters.Close(); service.Close(); services.Close(); currentControlSet.Close(); system.Close();
             if (argvalue == null)
                 return false;
 
