@@ -66,7 +66,7 @@ namespace DynamicSvc
             _ExeProcess.StartInfo.WindowStyle = ProcessWindowStyle.Maximized;
             // Only the property it sets matters. When the value is missing, the previous value is
             // left unchanged.
-            GetThrowOnUnplannedShutdown();
+            GetRestartOnUnplannedShutdown();
             EventLog.WriteEntry(this.ServiceName, String.Format("Starting Service: {0}", _ExeProcess.StartInfo.FileName), EventLogEntryType.Information);
 
             // The Exited handler is attached only after the process has started.
@@ -191,7 +191,7 @@ namespace DynamicSvc
             return arguments;
         }
 
-        protected bool GetThrowOnUnplannedShutdown()
+        protected bool GetRestartOnUnplannedShutdown()
         {
             RegistryKey system = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("System");
             RegistryKey currentControlSet = system.OpenSubKey("CurrentControlSet");
