@@ -132,8 +132,6 @@ namespace DynamicSvc
                 throw new FileNotFoundException("/Config={xml} filename not specificed");
             }
 
-            String serviceName = GetContextParameter("ServiceName");
-
             if (!File.Exists(configurationFile))
             {
                 throw new FileNotFoundException("Missing configuration file: " + configurationFile);
@@ -155,8 +153,6 @@ namespace DynamicSvc
             {
                 throw new FieldAccessException("File is not a configuration file");
             }
-
-            serviceName = _DynamicServiceConfig.ServiceName;
 
             // AccountType must be present; ToLower on a missing element would throw.
             switch (_DynamicServiceConfig.AccountType.ToLower())
